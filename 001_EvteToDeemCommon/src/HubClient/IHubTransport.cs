@@ -22,7 +22,7 @@ public interface IHubTransport : IDisposable
     ///     receives response from HUB
     /// </summary>
     /// <returns>tuple. success indicator, status code, response</returns>
-    Task<(bool, int, string)> ReceiveAsync(CancellationToken cancellationToken);
+    Task<(bool Success, int MessageType, string Payload)> ReceiveAsync(CancellationToken cancellationToken);
 
     /// <summary>
     ///     clean up the transport.

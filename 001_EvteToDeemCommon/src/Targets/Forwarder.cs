@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using EvteTo.Deem.Common.Constants;
 using EvteTo.Deem.Common.OsQuery;
 using EvteTo.Deem.Common.Options;
 

@@ -218,7 +218,7 @@ namespace EvteTo.Deem.MacOS.HubClient
 
                 if (success)
                 {
-                    if (messageType != (int)VmwEventMessageId.VMW_AGENT_SETTING_RESPONSE)
+                    if (messageType != (int)MessageType.WFSetUpMessage)
                     {
                         this.logger.LogError("Invalid message type received from hub: {MessageType}", messageType);
                         return null;

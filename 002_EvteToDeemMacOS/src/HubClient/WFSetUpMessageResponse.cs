@@ -24,7 +24,7 @@ namespace EvteTo.Deem.MacOS.HubClient
             int offset = 0;
             Buffer.BlockCopy(BitConverter.GetBytes(jsonPayloadBytes.Length + 4L), 0, responseBuffer, offset, 8);
             offset += 8;
-            Buffer.BlockCopy(BitConverter.GetBytes((int)VmwEventMessageId.VMW_AGENT_SETTING_RESPONSE), 0, responseBuffer, offset, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes((int)MessageType.WFSetUpMessage), 0, responseBuffer, offset, 4);
             offset += 4;
             Buffer.BlockCopy(jsonPayloadBytes, 0, responseBuffer, offset, jsonPayloadBytes.Length);
 

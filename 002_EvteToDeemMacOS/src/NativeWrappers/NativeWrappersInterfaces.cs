@@ -1,5 +1,7 @@
 #region
 
+using EvteTo.Deem.Common;
+
 #endregion
 
 namespace EvteTo.Deem.MacOS.NativeWrappers;
@@ -92,4 +94,18 @@ public interface INativeProcessEventSource : IDisposable
     /// before disposal.
     /// </summary>
     public event EventHandler<ProcessEvent> ProcessEventRecevied;
+}
+
+/// <summary>
+/// Passes the log lines of libMacOSNative to the agent's log while started.
+/// </summary>
+public interface ILibMacOSNativeLogsCollector : IDeemModule
+{
+}
+
+/// <summary>
+/// Passes the log lines of libOsqueryDataSource to the agent's log while started.
+/// </summary>
+public interface ILibOsqueryDataSourceLogsCollector : IDeemModule
+{
 }

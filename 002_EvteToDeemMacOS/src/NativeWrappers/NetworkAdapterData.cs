@@ -188,6 +188,17 @@ public struct NetEventDot11SecurityData
 }
 
 /// <summary>
+/// Kinds of L2 network event, as the native library numbers them in NetEventL2Data.EventType.
+/// </summary>
+public enum NetEventType
+{
+  NetEventL2Connected,
+  NetEventL2Disconnected,
+  NetEventL2Reconfigured,
+  NetEventL2Statistics
+}
+
+/// <summary>
 /// Adapter inventory record; the keys in DataDictionary are the names the analytics service
 /// receives.
 /// </summary>

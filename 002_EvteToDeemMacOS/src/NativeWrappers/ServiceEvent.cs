@@ -2,6 +2,18 @@ using EvteTo.Deem.Common.Targets;
 
 namespace EvteTo.Deem.MacOS.NativeWrappers;
 
+/// <summary>
+/// Kinds of service event, as the native library numbers them in ServiceEventData.EventType; only
+/// the kinds after ServiceRemoved carry a process id.
+/// </summary>
+public enum ServiceEventType
+{
+  ServiceInstalled,
+  ServiceRemoved,
+  ServiceStarted,
+  ServiceExited
+}
+
 public class ServiceEvent : IIntelligenceEvent
 {
   public string EventType => "services";

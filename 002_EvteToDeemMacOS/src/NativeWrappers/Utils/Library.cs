@@ -24,15 +24,15 @@ public static class Library
 
 
     /// <summary>
-    /// On Linux dlopen and friends come from libdl; the dylib variants below are used on macOS.
+    /// On Linux dlopen and friends come from libdl.so.2; the dylib variants below are used on macOS.
     /// </summary>
-    [DllImport("libdl.so", EntryPoint = "dlopen")]
+    [DllImport("libdl.so.2", EntryPoint = "dlopen")]
     private static extern IntPtr LinuxLoadLibrary(string libToLoad, Int32 flags);
 
-    [DllImport("libdl.so", EntryPoint = "dlsym")]
+    [DllImport("libdl.so.2", EntryPoint = "dlsym")]
     private static extern IntPtr LinuxGetProcAddress(IntPtr hModule, string procedureName);
 
-    [DllImport("libdl.so", EntryPoint = "dlclose")]
+    [DllImport("libdl.so.2", EntryPoint = "dlclose")]
     private static extern int LinuxFreeLibrary(IntPtr hModule);
 
 
