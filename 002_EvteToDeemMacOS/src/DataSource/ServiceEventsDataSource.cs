@@ -83,7 +83,7 @@ public class ServiceEventsDataSource : IDataSource, IDeemModule
             return;
         }
 
-        _logger.LogInformation("New Service event: {{serviceEvent}}", serviceEvent);
+        _logger.LogInformation("New Service event: {serviceEvent}", serviceEvent);
 
         try
         {

@@ -83,7 +83,7 @@ public class SystemCrashEventsDataSource : IDataSource, IDeemModule
             return;
         }
 
-        _logger.LogInformation("New System Crash event: {{systemCrashEvent}}", systemCrashEvent);
+        _logger.LogInformation("New System Crash event: {systemCrashEvent}", systemCrashEvent);
 
         try
         {

@@ -83,7 +83,7 @@ public class SystemUpdateEventsDataSource : IDataSource, IDeemModule
             return;
         }
 
-        _logger.LogInformation("New System Update event: {{systemUpdateEvent}}", systemUpdateEvent);
+        _logger.LogInformation("New System Update event: {systemUpdateEvent}", systemUpdateEvent);
 
         try
         {
