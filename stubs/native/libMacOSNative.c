@@ -8,7 +8,7 @@
  * (boot, shutdown, device, sysctl) are read whenever the agent asks for them; every other line is
  * an event, delivered in file order by the run loop that initMainLoop starts, once the callback of
  * its kind is registered. A time that a line leaves out is the delivery time in milliseconds since
- * the epoch (for boot and shutdown: the time of the first question). nativeLog writes to stderr,
+ * the epoch (for boot and shutdown: the time of the first question about that file). nativeLog writes to stderr,
  * or to the file named by DEEM_NATIVE_LOG_FILE.
  *
  * Each struct is laid out as its C# declaration in the agent's NativeWrappers and Utils folders.
@@ -480,25 +480,34 @@ EXPORT void unregisterNetEventsCallback(void)
 EXPORT void registerLogsCollectorCallback(logs_cb cb) { pthread_mutex_lock(&lock); logs_callback = cb; pthread_mutex_unlock(&lock); }
 EXPORT void unregisterLogsCollectorCallback(void) { registerLogsCollectorCallback(NULL); }
 
-/* Boot and shutdown times from the "boot" and "shutdown" lines; a line without time= gives the time of the first question. */
-static int setting_time(const char *kind, uint64_t *first_asked, uint64_t *time)
+/*
+ * Boot and shutdown times from the "boot" and "shutdown" lines; a line without time= gives the time
+ * of the first question about that events file.
+ */
+typedef struct { char events_path[1024]; uint64_t time; } first_asked_t;
+
+static int setting_time(const char *kind, first_asked_t *first_asked, uint64_t *time)
 {
     line_t line;
+    const char *path = getenv("DEEM_NATIVE_EVENTS");
     if (!find_setting(kind, NULL, &line)) return 0;
-    if (!*first_asked) *first_asked = now_millis();
-    *time = str(&line, "time", NULL) ? unum(&line, "time") : *first_asked;
+    if (strcmp(first_asked->events_path, path) != 0) {
+        copy_text(first_asked->events_path, sizeof(first_asked->events_path), path);
+        first_asked->time = now_millis();
+    }
+    *time = str(&line, "time", NULL) ? unum(&line, "time") : first_asked->time;
     return 1;
 }
 
 EXPORT int getBootTime(uint64_t *time)
 {
-    static uint64_t first_asked;
+    static first_asked_t first_asked;
     return setting_time("boot", &first_asked, time);
 }
 
 EXPORT int getShutdownTime(uint64_t *time)
 {
-    static uint64_t first_asked;
+    static first_asked_t first_asked;
     return setting_time("shutdown", &first_asked, time);
 }
 
