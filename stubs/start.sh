@@ -9,7 +9,8 @@ port=${DEEM_PORT:-5443}
 
 dotnet build "$root/EvteToDeem.slnx" -nologo -v quiet
 rm -f "$work/cert.pem"
-dotnet "$root/stubs/DeemServices/bin/Debug/net10.0/DeemServices.dll" --work "$work" --port "$port" &
+# In a session of their own, so that Ctrl+C reaches the agent alone; they stop when it has stopped.
+setsid dotnet "$root/stubs/DeemServices/bin/Debug/net10.0/DeemServices.dll" --work "$work" --port "$port" &
 services=$!
 trap 'kill $services 2>/dev/null; wait $services 2>/dev/null || true' EXIT
 for _ in $(seq 100); do [ -f "$work/cert.pem" ] && [ -S "$work/hub.sock" ] && break; sleep 0.2; done

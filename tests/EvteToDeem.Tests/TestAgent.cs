@@ -139,9 +139,14 @@ public sealed class TestAgent : IAsyncDisposable
 
     public Task StartAsync() => Host.StartAsync();
 
+    /// <summary>
+    /// The hub client keeps listening until stopped; the program ends with it, but these tests go on
+    /// in the same process.
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
         await Host.StopAsync();
+        ((EvteTo.Deem.MacOS.HubClient.HubClient)Services.GetRequiredService<EvteTo.Deem.Common.HubClient.IHubClient>()).Dispose();
         Host.Dispose();
     }
 

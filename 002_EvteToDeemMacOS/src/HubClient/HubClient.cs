@@ -6,7 +6,7 @@ using EvteTo.Deem.Common.Options;
 
 namespace EvteTo.Deem.MacOS.HubClient
 {
-    public class HubClient : IHubClient, IDisposable
+    public class HubClient : IHubClient
     {
         private const string TelemetryPermissionSettingsFileName = "telemetrySettings.json";
         private readonly string cachePath;
