@@ -94,16 +94,7 @@ namespace EvteTo.Deem.MacOS
                     return null;
                 }
 
-                var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ConfigApiUrl, this.deployments!.ConfigHost));
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using var response = await this.CreateClient().SendAsync(request);
-                if (!response.IsSuccessStatusCode)
-                {
-                    this.logger.LogError("Error calling the config api '{StatusCode}' : '{ReasonPhrase}'", response.StatusCode, response.ReasonPhrase);
-                    return null;
-                }
-
-                var config = JsonConvert.DeserializeObject<DeemRemoteConfigJson>(await response.Content.ReadAsStringAsync());
+                var config = await this.SendForJson<DeemRemoteConfigJson>(HttpMethod.Get, string.Format(ConfigApiUrl, this.deployments!.ConfigHost), token);
                 return config?.Data;
             }
             catch (Exception ex)
