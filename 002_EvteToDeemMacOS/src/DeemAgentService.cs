@@ -2,6 +2,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using EvteTo.Deem.Common;
 using EvteTo.Deem.Common.DataSource;
+using EvteTo.Deem.Common.HubClient;
 using EvteTo.Deem.Common.OsQuery;
 using EvteTo.Deem.Common.Targets;
 using EvteTo.Deem.MacOS.NativeWrappers;
@@ -10,7 +11,8 @@ using EvteTo.Deem.MacOS.Utils;
 namespace EvteTo.Deem.MacOS;
 
 /// <summary>
-/// Starts the agent's modules in order, ending with the native run loop, and stops them in reverse.
+/// Starts the agent's modules in order, ending with the native run loop, and stops them in reverse;
+/// the hub client, which the device-services client starts first, is stopped last.
 /// </summary>
 public class DeemAgentService : IHostedService
 {
@@ -21,6 +23,7 @@ public class DeemAgentService : IHostedService
     private readonly IDataTarget _dataTarget;
     private readonly INativeMainLoopApi _nativeMainLoopApi;
     private readonly IVersionUtils _versionUtils;
+    private readonly IHubClient _hubClient;
     private readonly ILogger<DeemAgentService> _logger;
 
     public DeemAgentService(
@@ -31,6 +34,7 @@ public class DeemAgentService : IHostedService
         IDataTarget dataTarget,
         INativeMainLoopApi nativeMainLoopApi,
         IVersionUtils versionUtils,
+        IHubClient hubClient,
         ILogger<DeemAgentService> logger)
     {
         _deemConfigProvider = deemConfigProvider;
@@ -40,6 +44,7 @@ public class DeemAgentService : IHostedService
         _dataTarget = dataTarget;
         _nativeMainLoopApi = nativeMainLoopApi;
         _versionUtils = versionUtils;
+        _hubClient = hubClient;
         _logger = logger;
     }
 
@@ -73,6 +78,7 @@ public class DeemAgentService : IHostedService
 
         await _logsCollector.StopAsync(cancellationToken);
         await _deemConfigProvider.StopAsync(cancellationToken);
+        _hubClient.Stop();
         _logger.LogInformation("Deem agent stopped.");
     }
 }

@@ -1,4 +1,5 @@
 using EvteTo.Deem.Common.DataSource;
+using EvteTo.Deem.Common.HubClient;
 using EvteTo.Deem.Common.Targets;
 using EvteTo.Deem.MacOS.NativeWrappers;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,6 +35,7 @@ public class AgentTests
         Assert.Contains("native log [2] \"EvteTo.Deem.MacOS.DeemAgentService\": Deem agent started.", File.ReadAllText(agent.NativeLog));
         await agent.Host.StopAsync();
         Assert.Null(agent.ConfigProvider.DeemConfig);
+        Assert.False(await agent.Services.GetRequiredService<IHubClient>().RequestRefreshSettingsAsync(), "the hub client is stopped");
     }
 
     [Fact]
@@ -119,7 +121,7 @@ public class AgentTests
     {
         await using var agent = TestAgent.Create(standIns, "service type=0 servicename=com.example.sampled", remoteEnabled: false);
         await agent.StartAsync();
-        var hubClient = agent.Services.GetRequiredService<EvteTo.Deem.Common.HubClient.IHubClient>();
+        var hubClient = agent.Services.GetRequiredService<IHubClient>();
         await TestAgent.WaitUntil(() => hubClient.CurrentHubSettings?.HMAC != null);
         await Task.Delay(1500);
         Assert.False(agent.ConfigProvider.DeemEnabled);

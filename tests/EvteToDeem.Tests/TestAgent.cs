@@ -140,8 +140,8 @@ public sealed class TestAgent : IAsyncDisposable
     public Task StartAsync() => Host.StartAsync();
 
     /// <summary>
-    /// The hub client keeps listening until stopped; the program ends with it, but these tests go on
-    /// in the same process.
+    /// The agent's stop stops the hub client; tests that never start the agent stop it here, as the
+    /// tests go on in the same process.
     /// </summary>
     public async ValueTask DisposeAsync()
     {

@@ -17,6 +17,7 @@ namespace EvteTo.Deem.MacOS.HubClient
 
         private IHubTransport? hubTransport;
         private CancellationTokenSource? cancellationTokenSource;
+        private Task? listener;
         private HubSettings? currentHubSettings;
         private bool isRunning;
 
@@ -105,6 +106,13 @@ namespace EvteTo.Deem.MacOS.HubClient
                 this.hubTransport?.CloseConnection();
                 this.isRunning = false;
             }
+
+            // The listening loop ends at the cancellation, so none of its lines follow the stop.
+            // With pre-configured settings it sleeps between rounds and is not waited for.
+            if (this.preConfiguredHubSettings is null)
+            {
+                Task.WaitAny(this.listener!);
+            }
         }
 
         public async Task<bool> RequestRefreshSettingsAsync()
@@ -164,7 +172,7 @@ namespace EvteTo.Deem.MacOS.HubClient
 
         private void ListenForHubMessages(CancellationToken cancellationToken)
         {
-            _ = Task.Run(async () =>
+            this.listener = Task.Run(async () =>
                 {
                     while (!cancellationToken.IsCancellationRequested)
                     {
