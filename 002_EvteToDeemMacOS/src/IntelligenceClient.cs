@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -164,6 +165,13 @@ namespace EvteTo.Deem.MacOS
             if (!response.IsSuccessStatusCode)
             {
                 this.logger.LogError("Error calling '{Url}' '{StatusCode}' : '{ReasonPhrase}'", url, response.StatusCode, response.ReasonPhrase);
+                // A refused access token (of the config read) is dropped, as the Forwarder does for
+                // uploads, so that the next call fetches a fresh one.
+                if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                {
+                    this.ResetTokenCache();
+                }
+
                 return null;
             }
 

@@ -51,7 +51,7 @@ public sealed class DeemServicesHost : IAsyncDisposable
     /// <summary>Ends on Ctrl+C or SIGTERM.</summary>
     public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
 
-    /// <summary>Forgets every access token issued, so the next upload is refused with 401.</summary>
+    /// <summary>Forgets every access token issued, so the next upload or config read is refused with 401.</summary>
     public void RevokeAccessTokens() => accessTokens.Clear();
 
     /// <summary>Port 0 takes a free port.</summary>

@@ -61,7 +61,7 @@ public class ServicesTests
     }
 
     [Fact]
-    public async Task IntelligenceClientReadsTheRemoteConfigAndUploadsWithAFreshTokenAfterAReset()
+    public async Task IntelligenceClientReadsTheRemoteConfigAndUploadsWithAFreshTokenAfterARefusedConfigRead()
     {
         await using var agent = TestAgent.Create(standIns);
         var client = agent.Services.GetRequiredService<IntelligenceClient>();
@@ -82,7 +82,8 @@ public class ServicesTests
         standIns.Host.RevokeAccessTokens();
         var refused = await client.SendEvent(Batch("refused"));
         Assert.Equal((false, System.Net.HttpStatusCode.Unauthorized), (refused.Item1, refused.Item2.StatusCode));
-        client.ResetTokenCache();
+        Assert.Null(await client.GetConfig());
+        Assert.True((await client.GetConfig()).DeemEnabled);
         Assert.True((await client.SendEvent(Batch("second"))).Item1);
         Assert.Equal(issued + 1, standIns.Host.AccessTokensIssued);
         Assert.Equal(new[] { "first", "second" }, standIns.Uploaded().Select(e => (string?)e["type"]));
