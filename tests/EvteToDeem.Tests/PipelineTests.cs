@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using aw.dpa.protocol.v2;
@@ -159,7 +158,8 @@ public class PipelineTests
     public async Task ForwarderCommitsSentBatchesAndBacksOffOnRefusals()
     {
         var proxy = new RecordingProxy();
-        await using var agent = TestAgent.Create(standIns, settings: PreconfiguredHub, services: s => s.AddSingleton<IEventProxy>(proxy));
+        await using var agent = TestAgent.Create(standIns, settings: new(PreconfiguredHub) { ["IntelligenceOptions:SendFrequencyInSeconds"] = "3" },
+            services: s => s.AddSingleton<IEventProxy>(proxy));
         await agent.ConfigProvider.StartAsync(CancellationToken.None);
         var queue = agent.Services.GetRequiredService<ITargetQueue>();
         var forwarder = agent.Services.GetRequiredService<IDataTarget>();
@@ -174,12 +174,24 @@ public class PipelineTests
         await TestAgent.WaitUntil(() => proxy.Resets > 0);
         Assert.Equal(1, await queue.GetQueueSize());
 
-        proxy.Status = HttpStatusCode.TooManyRequests;
+        // A Retry-After that is no number delays one normal interval; then, with the queue over its
+        // limit, the fast interval (1 s, plus the 1 s after a send) follows again.
+        agent.ConfigProvider.DeemConfig.VMWForwarderMaxDbLines = 1;
+        await queue.Enqueue("log", "added", Event("Backlog", ("end_time", Now())));
+        await queue.Enqueue("log", "added", Event("Backlog", ("end_time", Now())));
+        await queue.Enqueue("log", "added", Event("Backlog", ("end_time", Now())));
+        (proxy.RetryAfter, proxy.Status) = ("soon", HttpStatusCode.TooManyRequests);
+        await TestAgent.WaitUntil(() => proxy.LastStatus == HttpStatusCode.TooManyRequests);
+        proxy.Status = HttpStatusCode.OK;
+        await TestAgent.WaitUntil(() => proxy.Sent.Count == 3);
+        Assert.True(proxy.Sent[2] - proxy.Sent[1] < TimeSpan.FromSeconds(3), "fast sends after a short backoff");
+
+        (proxy.RetryAfter, proxy.Status) = ("600", HttpStatusCode.TooManyRequests);
         await TestAgent.WaitUntil(() => proxy.LastStatus == HttpStatusCode.TooManyRequests);
         var batches = proxy.Batches;
-        await Task.Delay(3500);
+        await Task.Delay(4000);
         Assert.Equal(batches, proxy.Batches);
-        Assert.Equal(1, await queue.GetQueueSize());
+        Assert.Equal(2, await queue.GetQueueSize());
         await forwarder.StopAsync(CancellationToken.None);
     }
 
@@ -207,6 +219,8 @@ public class PipelineTests
     private sealed class RecordingProxy : IEventProxy
     {
         public HttpStatusCode Status { get; set; } = HttpStatusCode.OK;
+        public string RetryAfter { get; set; } = "600";
+        public List<DateTime> Sent { get; } = new();
         public HttpStatusCode? LastStatus { get; private set; }
         public int Batches { get; private set; }
         public int Resets { get; private set; }
@@ -220,8 +234,13 @@ public class PipelineTests
 
             Batches++;
             LastStatus = Status;
+            if (Status == HttpStatusCode.OK)
+            {
+                Sent.Add(DateTime.UtcNow);
+            }
+
             var response = new HttpResponseMessage(Status);
-            response.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(600));
+            response.Headers.TryAddWithoutValidation("Retry-After", RetryAfter);
             return Task.FromResult(Tuple.Create(response.IsSuccessStatusCode, response));
         }
 

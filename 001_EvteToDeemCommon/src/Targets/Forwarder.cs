@@ -240,8 +240,8 @@ namespace EvteTo.Deem.Common.Targets
                     {
                         newSendFrequencyInSeconds = this.deemConfigProvider.DeemConfig.ForwarderRetryAfterMaxTimeSecs;
                     }
-                    retryAfterSeconds = 0; // conver it back to 0, so that it will not affect the next interval
                 }
+                retryAfterSeconds = 0; // conver it back to 0, so that it will not affect the next interval
 
                 if (enableFastSendMode)
                 {
