@@ -150,14 +150,29 @@ public sealed class TestAgent : IAsyncDisposable
         Host.Dispose();
     }
 
-    /// <summary>Waits for the condition, for 20 seconds at most.</summary>
+    /// <summary>
+    /// Waits for the condition, for 20 seconds at most; a file that the agent is rewriting (deleted
+    /// before it is written again) counts as not yet.
+    /// </summary>
     public static async Task WaitUntil(Func<bool> condition, int seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!Holds(condition))
         {
             Assert.True(DateTime.UtcNow < end, "timed out waiting");
             await Task.Delay(100);
+        }
+    }
+
+    private static bool Holds(Func<bool> condition)
+    {
+        try
+        {
+            return condition();
+        }
+        catch (FileNotFoundException)
+        {
+            return false;
         }
     }
 
