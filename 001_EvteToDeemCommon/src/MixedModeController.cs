@@ -19,6 +19,7 @@ namespace EvteTo.Deem.Common
 		private readonly DataStoreOptions dataStoreOptions;
 		private readonly IDeemConfigProvider deemConfigProvider;
 		private readonly ILogger<MixedModeController> logger;
+		private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
 
 		public MixedModeController(
 			IOptions<MixedModeOptions> mixedModeOptions,
@@ -40,10 +41,27 @@ namespace EvteTo.Deem.Common
 		}
 
 		/// <summary>
+		/// Writes one at a time, each reading the Deem state when its turn comes, so that a status
+		/// change during the agent's start write is not overwritten with the state before it.
+		/// </summary>
+		public async Task WriteConfigAsync(CancellationToken cancellationToken)
+		{
+			await this.writeLock.WaitAsync(cancellationToken);
+			try
+			{
+				await this.WriteConfigFileAsync();
+			}
+			finally
+			{
+				this.writeLock.Release();
+			}
+		}
+
+		/// <summary>
 		/// Writes the telemetry settings file. Enabled is true only when both mixed mode and Deem
 		/// are enabled.
 		/// </summary>
-		public async Task WriteConfigAsync(CancellationToken cancellationToken)
+		private async Task WriteConfigFileAsync()
 		{
 			DeemTlmConfig deemTlmConfig = new DeemTlmConfig();
 
