@@ -405,14 +405,11 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
             logger.LogError("Invalid numeric value. added to protobuf with default values {Name} = {Value}",
                 name,
                 value);
-            // The exception leaves Format, so one unparsable time value fails the whole batch and
-            // no bytes are returned.
-            throw new InvalidOperationException();
         }
 
         /// <summary>
-        /// Unlike the "_time" handler, numbers here are always milliseconds on every platform, and
-        /// an unparsable value is only logged and never thrown.
+        /// Unlike the "_time" handler, numbers here are always milliseconds on every platform. As
+        /// there, an unparsable value is only logged.
         /// </summary>
         private void AddTimeStampValue(string name, string value, ValueField dataField)
         {
