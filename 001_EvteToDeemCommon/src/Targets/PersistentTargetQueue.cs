@@ -67,8 +67,10 @@ namespace EvteTo.Deem.Common.Targets
 
             this.eventProcessor.NewEventCreated += (object sender, Dictionary<string, string> e) =>
             {
-                // The task from Enqueue is not observed here.
-                this.Enqueue("event_processor", "added", e);
+                // The task from Enqueue is not awaited here; a failure is logged when it ends.
+                this.Enqueue("event_processor", "added", e).ContinueWith(
+                    task => this.logger.LogError(task.Exception, "Error enqueuing a new event."),
+                    TaskContinuationOptions.OnlyOnFaulted);
             };
         }
 
@@ -142,9 +144,10 @@ namespace EvteTo.Deem.Common.Targets
                 // Check if protobuffer has exceeded the limit. If exceeded discard the protobuffer and clear dequeuedKeys list
                 if (!this.CheckProtobufferMaxSize(protobuffer))
                 {
-                    // Keys are cleared so a following commit deletes nothing and the rows stay
-                    // queued. The state stays Dequeueing, so the caller must still commit or abort
+                    // The discarded rows are deleted, so the next dequeue reads the rows after
+                    // them. The state stays Dequeueing, so the caller must still commit or abort
                     // before the next BeginDequeue.
+                    await this.dataStore.DeleteAsync(this.tableDefinition, this.dequeuedKeys, CancellationToken.None);
                     this.dequeuedKeys.Clear();
                     return null;
                 }
@@ -218,8 +221,10 @@ namespace EvteTo.Deem.Common.Targets
 
         public async Task<bool> QueueSizeExceedsMaxLimit()
         {
-            // GetQueueSize returns -1 on failure, which never reaches a non-negative limit.
-            return await this.GetQueueSize() >= this.deemConfigProvider.DeemConfig.VMWForwarderMaxDbLines;
+            // GetQueueSize returns -1 on failure, which never reaches a non-negative limit. A limit
+            // of 0 or less means unlimited, so it is never exceeded.
+            return this.deemConfigProvider.DeemConfig.VMWForwarderMaxDbLines > 0 &&
+                await this.GetQueueSize() >= this.deemConfigProvider.DeemConfig.VMWForwarderMaxDbLines;
         }
 
         public Task<int> GetLastDequeueSize()
@@ -488,9 +493,9 @@ namespace EvteTo.Deem.Common.Targets
 
             this.logger.LogInformation("Max batch size Mb is {VMWForwarderMaxBatchSizeMb} MB", this.deemConfigProvider.DeemConfig.VMWForwarderMaxBatchSizeMb);
 
-            // The shift rounds down to whole megabytes. For example, 11,000,000 bytes >> 20 = 10,
-            // so that batch passes a limit of 10.
-            if (protobufferLen >> 20 > this.deemConfigProvider.DeemConfig.VMWForwarderMaxBatchSizeMb)
+            // The limit is compared in bytes. For example, 11,000,000 bytes exceed a limit of 10
+            // (10,485,760 bytes).
+            if (protobufferLen > (long)this.deemConfigProvider.DeemConfig.VMWForwarderMaxBatchSizeMb << 20)
             {
                 this.logger.LogError("Message size is more than the allowed limit ({VMWForwarderMaxBatchSizeMb} MB). Message discarded.", this.deemConfigProvider.DeemConfig.VMWForwarderMaxBatchSizeMb);
                 return false;
