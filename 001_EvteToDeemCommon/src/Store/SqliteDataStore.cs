@@ -62,18 +62,18 @@ namespace EvteTo.Deem.Common.Store
 
             foreach (var tableDefinition in tableDefinitions)
             {
+                // The lock is taken per definition, so other calls can run between tables
+                // during startup.
+                await dbLock.WaitAsync(cancellationToken);
                 try
                 {
-                    // The lock is taken per definition, so other calls can run between tables
-                    // during startup.
-                    await dbLock.WaitAsync(cancellationToken);
-                    if (!File.Exists(Path.Combine(dataStorePath!, tableDefinition.DataStoreName + ".db")))
+                    // Only tables registered here get a buffer queue and a flush on each timer
+                    // tick, whether their database file is new or left from an earlier run.
+                    var tableDefinitionKey = GetTableDefinitionKey(tableDefinition);
+                    dbDefinitionMap.TryAdd(tableDefinitionKey, tableDefinition);
+                    CreateBufferQueue(tableDefinitionKey);
+                    if (!File.Exists(Path.Combine(dataStorePath!, tableDefinition.DataStoreName)))
                     {
-                        // Only tables registered here get a buffer queue and a flush on each timer
-                        // tick.
-                        var tableDefinitionKey = GetTableDefinitionKey(tableDefinition);
-                        dbDefinitionMap.TryAdd(tableDefinitionKey, tableDefinition);
-                        CreateBufferQueue(tableDefinitionKey);
                         await CreateDatabaseWithSchema(tableDefinition, cancellationToken);
                     }
                 }
@@ -110,9 +110,9 @@ namespace EvteTo.Deem.Common.Store
             // Flush before taking dbLock, because the flush acquires the lock itself and a second
             // wait here would block.
             await WriteEventBufferToDatabase(GetTableDefinitionKey(tableDefinition));
+            await dbLock.WaitAsync(cancellationToken);
             try
             {
-                await dbLock.WaitAsync(cancellationToken);
                 var commandText = "SELECT COUNT(*) FROM " + tableDefinition.Name;
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
@@ -139,9 +139,9 @@ namespace EvteTo.Deem.Common.Store
             // Copy the data from the buffer queue to the table to ensure the results include any data remaining in the buffer.
             await WriteEventBufferToDatabase(GetTableDefinitionKey(tableDefinition));
 
+            await dbLock.WaitAsync(cancellationToken);
             try
             {
-                await dbLock.WaitAsync(cancellationToken);
                 using var command = new SqliteCommand(selectStatement);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
@@ -178,9 +178,9 @@ namespace EvteTo.Deem.Common.Store
             // last tick.
             await WriteEventBufferToDatabase(GetTableDefinitionKey(tableDefinition));
 
+            await dbLock.WaitAsync(cancellationToken);
             try
             {
-                await dbLock.WaitAsync(cancellationToken);
                 using var command = new SqliteCommand(commandText);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
@@ -200,9 +200,9 @@ namespace EvteTo.Deem.Common.Store
             logger.LogDebug("SqliteDataStore::VacuumAsync Table: {DataStoreName}", tableDefinition.DataStoreName);
             var commandText = "vacuum";
             await WriteEventBufferToDatabase(GetTableDefinitionKey(tableDefinition));
+            await dbLock.WaitAsync(cancellationToken);
             try
             {
-                await dbLock.WaitAsync(cancellationToken);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
                 await using var command = connection.CreateCommand();
@@ -235,9 +235,9 @@ namespace EvteTo.Deem.Common.Store
                 batchKeysList.Add(keyList.GetRange(i, Math.Min(deleteBatchSize, keyList.Count - i)));
             }
 
+            await dbLock.WaitAsync(cancellationToken);
             try
             {
-                await dbLock.WaitAsync(cancellationToken);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
                 // All batches share one transaction. If any statement fails, the transaction is
@@ -328,9 +328,9 @@ namespace EvteTo.Deem.Common.Store
             var columnValues = "@" + string.Join(", @", columnNames);
             var commandText = $"INSERT INTO {tableDefinition.Name} ({columnNamesString}) VALUES ({columnValues});";
 
+            await dbLock.WaitAsync(cancellationToken);
             try
             {
-                await dbLock.WaitAsync(cancellationToken);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 // One transaction and one reused command cover the whole batch, so the rows commit
                 // together or not at all.
@@ -511,8 +511,10 @@ namespace EvteTo.Deem.Common.Store
             foreach (var tableDefinition in dbDefinitionMap.Values)
             {
                 // Flushes start without being awaited. They run concurrently and take turns on
-                // dbLock.
-                _ = WriteEventBufferToDatabase(GetTableDefinitionKey(tableDefinition));
+                // dbLock; a failed flush is logged when it ends.
+                _ = WriteEventBufferToDatabase(GetTableDefinitionKey(tableDefinition)).ContinueWith(
+                    task => logger.LogError(task.Exception, "Failed to write the event buffer to database."),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
         }
     }
