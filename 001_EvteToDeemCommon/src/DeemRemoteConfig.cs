@@ -121,12 +121,12 @@ namespace EvteTo.Deem.Common {
 
         public override int GetHashCode()
         {
-            int entitiesHashCode = HashCode.Combine(base.GetHashCode(), this.RefreshIntervalSeconds);
-            // Entity hashes are folded in array order, so two configs equal as sets can still hash
-            // differently, for example ["a","b"] and ["b","a"].
-            foreach (var enableEntity in this.EnabledEntities)
+            int entitiesHashCode = this.RefreshIntervalSeconds;
+            // Each distinct entity is folded in once and in no order, so configs equal as sets
+            // hash the same, for example ["a","b","a"] and ["b","a"].
+            foreach (var enableEntity in this.EnabledEntities.Distinct())
             {
-                entitiesHashCode = HashCode.Combine(entitiesHashCode, enableEntity.GetHashCode());
+                entitiesHashCode ^= enableEntity.GetHashCode();
             }
 
             return entitiesHashCode;

@@ -17,6 +17,7 @@ namespace EvteTo.Deem.Common
     {
         private const string DeemRemoteConfigFileName = "deemRemoteConfig.json";
         private readonly IDeemRemoteConfigProvider deemRemoteConfigProvider;
+        private readonly IDeemDisablementMonitor monitor;
         private readonly ILogger<DeemRemoteConfigWatcher> logger;
         private readonly NativeCacheOptions _cacheOptions;
         private DeemRemoteConfig currentDeemRemoteConfig;
@@ -32,6 +33,7 @@ namespace EvteTo.Deem.Common
             ILogger<DeemRemoteConfigWatcher> logger)
         {
             this.deemRemoteConfigProvider = deemRemoteConfigProvider;
+            this.monitor = monitor;
             this.logger = logger;
             _cacheOptions = cacheOptions.Value;
 
@@ -86,10 +88,12 @@ namespace EvteTo.Deem.Common
         }
 
         /// <summary>
-        /// The timer is stopped before it is disposed, so no new callback is scheduled.
+        /// The monitor's handler is removed and the timer is stopped before it is disposed, so no
+        /// new callback is scheduled.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
+            monitor.DisablementStateChanged -= OnDisablementStateChange;
             configCheckTimer?.Change(Timeout.Infinite, 0);
             configCheckTimer?.Dispose();
             configCheckTimer = null;

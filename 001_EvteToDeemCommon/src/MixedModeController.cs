@@ -102,11 +102,11 @@ namespace EvteTo.Deem.Common
 				}
 
 			}
-			catch (System.Exception)
+			catch (System.Exception e)
 			{
-				// Errors are logged and not rethrown, so callers cannot tell that the write
-				// failed.
-				this.logger.LogError("Error writing deem tlm conf file {filePath}.", filePath);
+				// Errors are logged with their details and not rethrown, so callers cannot tell
+				// that the write failed.
+				this.logger.LogError(e, "Error writing deem tlm conf file {filePath}.", filePath);
 			}
 		}
 	}
