@@ -2,6 +2,8 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using aw.dpa.protocol.v2;
+using EvteTo.Deem.Common.OsQuery.ExtensionConfig;
+using EvteTo.Deem.Common.Store;
 using EvteTo.Deem.Common.Targets;
 using EvteTo.Deem.Common.UemClient;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,7 +58,7 @@ public class PipelineTests
                 ["event_type"] = "apps", ["event_name"] = "Application Exit", ["return_code"] = "14", ["memory_usage_percent"] = "55.5",
                 ["ipv4_enabled"] = "true", ["ipv4_addresses"] = "a,,b", ["create_time"] = "1700000000123", ["up_time_millis"] = "60000",
                 ["duration_millis"] = "5", ["publisher"] = "", ["app_path"] = "/Applications/Foo.app/Contents/MacOS/Foo",
-                ["application"] = "Foo.app", ["deem_event_time"] = "1700000000999"
+                ["application"] = "Foo.app", ["deem_event_time"] = "1700000000999", ["end_time"] = "unknown"
             },
             new Dictionary<string, string> { ["event_type"] = "asset_info", ["processor"] = "Other" },
             new Dictionary<string, string> { ["event_type"] = "display", ["event_name"] = "Sleep", ["user"] = "alice", ["duration_millis"] = "5" },
@@ -76,6 +78,7 @@ public class PipelineTests
         Assert.Equal(new[] { "a", "b" }, exit.Attribute["ipv4_addresses"].FieldStringList.Value);
         Assert.Equal((1700000000L, 123000000), (exit.Attribute["create_time"].FieldDateTime.Seconds, exit.Attribute["create_time"].FieldDateTime.Nanos));
         Assert.Equal(60000, exit.Attribute["up_time_millis"].FieldLong);
+        Assert.Null(exit.Attribute["end_time"].FieldDateTime);
         Assert.Equal(42, exit.Attribute["physical_memory_bytes"].FieldLong);
         Assert.False(exit.Attribute.ContainsKey("duration_millis"));
         Assert.False(exit.Attribute.ContainsKey("deem_event_time"));
@@ -152,6 +155,39 @@ public class PipelineTests
         Assert.Equal(new[] { "Third" }, Names(await queue.BeginDequeue()));
         Assert.True(await queue.CommitDequeue());
         Assert.Equal(0, await queue.GetQueueSize());
+
+        // A batch over the size limit is discarded, and the rows after it go out.
+        agent.ConfigProvider.DeemConfig.VMWForwarderMaxBatchSizeMb = 1;
+        await queue.Enqueue("log", "added", Event("Big", ("description", new string('x', 1_500_000)), ("end_time", Now())));
+        Assert.Null(await queue.BeginDequeue());
+        Assert.True(await queue.AbortDequeue());
+        await queue.Enqueue("log", "added", Event("Small", ("end_time", Now())));
+        Assert.Equal(new[] { "Small" }, Names(await queue.BeginDequeue()));
+        Assert.True(await queue.CommitDequeue());
+
+        // A line limit of 0 is no limit, so an empty queue does not exceed it.
+        agent.ConfigProvider.DeemConfig.VMWForwarderMaxDbLines = 0;
+        Assert.False(await queue.QueueSizeExceedsMaxLimit());
+    }
+
+    [Fact]
+    public async Task DataStoreKeepsItsLockOnCancellationAndLogsAFailedTimerFlush()
+    {
+        await using var agent = TestAgent.Create(standIns, settings: PreconfiguredHub);
+        var store = agent.Services.GetRequiredService<IDataStore>();
+        var table = new TableDefinition
+        {
+            Name = "pairs", DataStoreName = "pairs.db",
+            ColumnDefinitions = new ColumnDefinition[] { new() { Name = "key", Type = "TEXT", PrimaryKey = true } }
+        };
+        await store.InitializeAsync(new[] { table }, CancellationToken.None);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.GetRowCountAsync(table, new CancellationToken(true)));
+        Assert.Equal(0, await store.GetRowCountAsync(table, CancellationToken.None));
+
+        await store.InsertAsync(table, new Dictionary<string, object> { ["key"] = "same" }, CancellationToken.None);
+        await store.InsertAsync(table, new Dictionary<string, object> { ["key"] = "same" }, CancellationToken.None);
+        await TestAgent.WaitUntil(() => File.ReadAllText(agent.NativeLog).Contains("Failed to write the event buffer to database."), 35);
     }
 
     [Fact]
