@@ -108,11 +108,7 @@ namespace EvteTo.Deem.MacOS.HubClient
             }
 
             // The listening loop ends at the cancellation, so none of its lines follow the stop.
-            // With pre-configured settings it sleeps between rounds and is not waited for.
-            if (this.preConfiguredHubSettings is null)
-            {
-                Task.WaitAny(this.listener!);
-            }
+            Task.WaitAny(this.listener!);
         }
 
         public async Task<bool> RequestRefreshSettingsAsync()
@@ -161,6 +157,12 @@ namespace EvteTo.Deem.MacOS.HubClient
 
         protected virtual void Dispose(bool disposing)
         {
+            // From the finalizer the managed objects may already be finalized: leave them alone.
+            if (!disposing)
+            {
+                return;
+            }
+
             this.Stop();
 
             this.hubTransport?.Dispose();
@@ -179,7 +181,7 @@ namespace EvteTo.Deem.MacOS.HubClient
                         if (this.preConfiguredHubSettings is not null)
                         {
                             this.NewSettingsDetected?.Invoke(this, this.preConfiguredHubSettings);
-                            Thread.Sleep(600000);
+                            await Task.Delay(600000, cancellationToken);
                             continue;
                         }
 
