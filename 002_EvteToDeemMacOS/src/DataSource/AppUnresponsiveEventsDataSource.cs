@@ -29,6 +29,8 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
 
     private readonly IDeemConfigProvider _deemConfigProvider;
 
+    private readonly EventHandler<bool> _deemStatusChangedHandler;
+
     private readonly ILogger<IDataSource> _logger;
 
     /// <summary>
@@ -61,9 +63,9 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
                 ProcessEventAsync(appUnresponsiveEvent);
             }
         };
-        // Subscribes for the object's lifetime; status changes register or unregister the native
-        // handler even before StartAsync or after StopAsync.
-        _deemConfigProvider.DeemStatusChanged += (sender, enabled) => { HandleDeemStatusChange(enabled); };
+        // Subscribed from StartAsync to StopAsync; status changes then register or unregister the
+        // native handler.
+        _deemStatusChangedHandler = (sender, enabled) => { HandleDeemStatusChange(enabled); };
     }
 
     /// <inheritdoc />
@@ -81,6 +83,7 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
     /// <inheritdoc />
     public Task StartAsync(CancellationToken cancellationToken)
     {
+        _deemConfigProvider.DeemStatusChanged += _deemStatusChangedHandler;
         // Registers only when monitoring is already enabled; otherwise a later status change does
         // it.
         if (_deemConfigProvider.DeemEnabled)
@@ -93,6 +96,7 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
     /// <inheritdoc />
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        _deemConfigProvider.DeemStatusChanged -= _deemStatusChangedHandler;
         HandleDeemStatusChange(false);
         return Task.CompletedTask;
     }

@@ -26,6 +26,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
     private readonly EventHandler<NetworkEvent> _networkEventHandler;
     private readonly IEventRouter _eventRouter;
     private readonly IDeemConfigProvider _deemConfigProvider;
+    private readonly EventHandler<bool> _deemStatusChangedHandler;
     private readonly ILogger<IDataSource> _logger;
 
     private bool _handlerRegistered = false;
@@ -61,9 +62,8 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
                 ProcessEventAsync(networkEvent);
             }
         };
-        // Status changes drive registration for the object's lifetime, independent of StartAsync
-        // and StopAsync.
-        _deemConfigProvider.DeemStatusChanged += (sender, enabled) => { HandleDeemStatusChange(enabled); };
+        // Status changes drive registration from StartAsync to StopAsync.
+        _deemStatusChangedHandler = (sender, enabled) => { HandleDeemStatusChange(enabled); };
     }
 
     /// <inheritdoc />
@@ -81,6 +81,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
     /// <inheritdoc />
     public Task StartAsync(CancellationToken cancellationToken)
     {
+        _deemConfigProvider.DeemStatusChanged += _deemStatusChangedHandler;
         if (_deemConfigProvider.DeemEnabled)
         {
             // Registers only if already enabled; a later enable status change registers otherwise.
@@ -92,6 +93,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
     /// <inheritdoc />
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        _deemConfigProvider.DeemStatusChanged -= _deemStatusChangedHandler;
         HandleDeemStatusChange(false);
         return Task.CompletedTask;
     }

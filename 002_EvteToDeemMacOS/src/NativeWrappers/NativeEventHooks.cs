@@ -184,6 +184,8 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
     /// </summary>
     private readonly NativeEventSamplingFrequencies nativeEventSamplingFrequencies;
     private readonly SemaphoreSlim _eventRegistrationLock = new(1, 1);
+    private readonly IDeemConfigProvider _deemConfigProvider;
+    private readonly EventHandler<bool> _deemStatusChangedHandler;
     /// <summary>
     /// These fields keep every hook delegate reachable for as long as this object lives. The native
     /// library holds only a function pointer made from the delegate. If a temporary delegate were
@@ -216,8 +218,10 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
         _macOSNativeLib = macOSNativeLib;
         _nativeCacheOptions = cacheOptions.Value;
         _mixedModeOptions = mixedModeOptions.Value;
-        // Subscribe to the deem status change event
-        deemConfigProvider.DeemStatusChanged += (_, enabled) => HandleDeemStatusChange(enabled);
+        // Subscribe to the deem status change event, until Dispose
+        _deemConfigProvider = deemConfigProvider;
+        _deemStatusChangedHandler = (_, enabled) => HandleDeemStatusChange(enabled);
+        deemConfigProvider.DeemStatusChanged += _deemStatusChangedHandler;
 
         // The hooks must be assigned before RegisterCallbacks runs below; otherwise null delegates
         // would be handed to the native library.
@@ -428,6 +432,7 @@ public class NativeEventHooks : INativeEventHooks, IDisposable
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {
+        _deemConfigProvider.DeemStatusChanged -= _deemStatusChangedHandler;
         UnRegisterCallbacks();
     }
 
