@@ -179,12 +179,12 @@ public struct SystemUpdateEventData
     }
 
     /// <summary>
-    /// An empty revision is reported as "Unknown".
+    /// A missing or empty revision is reported as "Unknown".
     /// </summary>
     public string GetRevisionNumber()
     {
-        string ret = Marshal.PtrToStringAnsi(_revisionNumber);
-        if (ret.Length > 0)
+        string? ret = Marshal.PtrToStringAnsi(_revisionNumber);
+        if (!string.IsNullOrEmpty(ret))
             return ret;
         else
             return "Unknown";

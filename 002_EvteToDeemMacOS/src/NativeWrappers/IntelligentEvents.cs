@@ -138,7 +138,7 @@ public class UnexpectedShutdownEvent : IIntelligenceEvent
     {
         return $"{{ \"EventType\" : \"{EventType}\", " +
                   $"\"EventName\" : \"{EventName}\", " +
-                  $"\"Reason\" : \"{Reason}}}";
+                  $"\"Reason\" : \"{Reason}\" }}";
     }
 
     // For centralized log

@@ -60,7 +60,7 @@ namespace EvteTo.Deem.MacOS.Utils
                 {"Configuration", this.GetAttribute<AssemblyConfigurationAttribute>(attribute => attribute.Configuration)},
                 {"AssemblyVersion", GetExecutingAssemblyVersion()},
                 {"FileVersion", GetFileVersion()},
-                {"InformationalVersion", this.GetAttribute<AssemblyFileVersionAttribute>(attribute => attribute.Version)}
+                {"InformationalVersion", this.GetAttribute<AssemblyInformationalVersionAttribute>(attribute => attribute.InformationalVersion)}
             }, Formatting.Indented);
         }
 
