@@ -332,6 +332,7 @@ namespace EvteTo.Deem.Common.Store
             try
             {
                 var connection = GetConnection(tableDefinition.DataStoreName);
+                await connection.OpenAsync(cancellationToken);
                 // One transaction and one reused command cover the whole batch, so the rows commit
                 // together or not at all.
                 await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
