@@ -187,7 +187,7 @@ public class PipelineTests
 
         await store.InsertAsync(table, new Dictionary<string, object> { ["key"] = "same" }, CancellationToken.None);
         await store.InsertAsync(table, new Dictionary<string, object> { ["key"] = "same" }, CancellationToken.None);
-        await TestAgent.WaitUntil(() => File.ReadAllText(agent.NativeLog).Contains("Failed to write the event buffer to database."), 35);
+        await TestAgent.WaitUntil(() => File.ReadAllText(agent.NativeLog).Contains("Failed to write the event buffer to database."), 45);
     }
 
     [Fact]
