@@ -18,7 +18,7 @@ for _ in $(seq 100); do [ -f "$work/cert.pem" ] && [ -S "$work/hub.sock" ] && br
 echo "Analytics output (one JSON line per event): $work/events.jsonl"
 cd "$work"
 SSL_CERT_FILE="$work/cert.pem" DEEM_NATIVE_EVENTS="${DEEM_NATIVE_EVENTS:-$root/stubs/native/sample-events.txt}" \
-dotnet "$root/002_EvteToDeemMacOS/bin/Debug/net10.0/EvteTo.Deem.MacOS.dll" \
+dotnet "$root/EvteToDeemMacOS/bin/Debug/net10.0/EvteTo.Deem.MacOS.dll" \
   --NativeCacheOptions:Path="$work/cache" \
   --DataStoreOptions:Path="$work/store" \
   --MixedModeOptions:DeemTlmConfPath="$work/tlm/deemTlm.conf" \
