@@ -50,7 +50,7 @@ namespace EvteTo.Deem.Common.Store
             // Fires at once and then every 30 seconds. A row inserted just after a tick can wait
             // up to 30 seconds before it reaches disk, unless a read or command on its table
             // flushes it first.
-            timer = new Timer(TimerCallback, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(30));
+            timer = new Timer(TimerCallback, null, TimeSpan.Zero, TimeSpan.FromSeconds(30));
         }
 
         public async Task InitializeAsync(IEnumerable<TableDefinition> tableDefinitions, CancellationToken cancellationToken)

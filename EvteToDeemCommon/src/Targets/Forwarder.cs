@@ -146,7 +146,7 @@ namespace EvteTo.Deem.Common.Targets
 
                 // Fires once immediately with no period; UpdateNextSendTime re-arms it after each
                 // run.
-                this.timer = new Timer(this.OnTimer, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(-1));
+                this.timer = new Timer(this.OnTimer, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             }
 
             this.logger.LogInformation("Workspace ONE intelligence client started.");
@@ -158,7 +158,7 @@ namespace EvteTo.Deem.Common.Targets
             {
                 // A run already in progress keeps going, and its re-arm finds timer null and does
                 // nothing.
-                this.timer?.Change(-1, 0);
+                this.timer?.Change(Timeout.Infinite, 0);
                 this.timer?.Dispose();
                 this.timer = null;
             }
@@ -255,7 +255,7 @@ namespace EvteTo.Deem.Common.Targets
                 long newSendFrequencyInMilliSeconds = (long)TimeSpan.FromSeconds(newSendFrequencyInSeconds).TotalMilliseconds;
                 lock (TimerLock)
                 {
-                    this.timer?.Change(newSendFrequencyInMilliSeconds, -1);
+                    this.timer?.Change(newSendFrequencyInMilliSeconds, Timeout.Infinite);
                 }
 
                 this.logger.LogDebug("Next message send scheduled for: {newSendFrequencyInSeconds} seconds", newSendFrequencyInSeconds);

@@ -546,7 +546,7 @@ namespace EvteTo.Deem.Common.Targets
             //parse as DateTime
             if (DateTime.TryParse(timeStr, out var dateTime))
             {
-                var unixTimestamp = dateTime.Subtract(new DateTime(1970, 1, 1));
+                var unixTimestamp = dateTime.Subtract(DateTime.UnixEpoch);
                 // Milliseconds, to match the unit compared in CheckEventExpiration.
                 timestamp = (long)unixTimestamp.TotalMilliseconds;
                 return true;

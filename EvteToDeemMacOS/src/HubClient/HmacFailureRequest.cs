@@ -21,9 +21,9 @@ public class HmacFailureRequest
     /// </summary>
     public byte[] ToByteArray()
     {
-        // Length of the error field that follows: sizeof(int) = 4.
-        ulong modeLen = 4;
-        int error = 0x5E0; // SMAAS_ERROR_INVALID_HMAC_REQUEST = 1504 (0x5E0)
+        // Length of the error field that follows.
+        ulong modeLen = sizeof(int);
+        int error = (int)MessageType.HMACFailureMessage; // SMAAS_ERROR_INVALID_HMAC_REQUEST
 
         byte[] data = new byte[sizeof(ulong) + sizeof(int)];
         int offset = 0;

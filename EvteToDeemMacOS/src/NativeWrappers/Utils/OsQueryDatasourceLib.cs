@@ -14,7 +14,7 @@ public class OsQueryDatasourceLib : IOsQueryDatasourceLib, IDisposable
         string fullName = Library.GetFullLibraryName(LibFileName);
         // A zero handle means the load failed, so construction throws instead of leaving an
         // unusable instance.
-        this.libPtr = Library.LoadLibrary(fullName, 2);
+        this.libPtr = Library.LoadLibrary(fullName, Library.RTLD_NOW);
         if (this.libPtr == IntPtr.Zero)
         {
             throw new System.DllNotFoundException($"Can't load: {fullName}");
