@@ -16,7 +16,7 @@ namespace EvteTo.Deem.Common.Targets
         private readonly EventDecorationAttributes _decorationAttributes;
         private readonly IHubClient _hubClient;
 
-        private readonly int _maxStackTrackLen = 1000;
+        private readonly int _maxStackTraceLen = 1000;
 
         public EventDecorator(IEventDecorationAttributesGetter eventDecorationAttributesGetter, IHubClient hubClient)
         {
@@ -71,9 +71,9 @@ namespace EvteTo.Deem.Common.Targets
                     {
                         // Only System Crash stack traces are cut, keeping the first 1000
                         // characters.
-                        if (stackTrace.Length > _maxStackTrackLen)
+                        if (stackTrace.Length > _maxStackTraceLen)
                         {
-                            attributes["stack_trace"] = stackTrace.Substring(0, _maxStackTrackLen);
+                            attributes["stack_trace"] = stackTrace.Substring(0, _maxStackTraceLen);
                         }
                     }
                 }

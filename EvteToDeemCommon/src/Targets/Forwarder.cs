@@ -204,10 +204,10 @@ namespace EvteTo.Deem.Common.Targets
 
                 await this.DoBatchSend();
 
-                var exceedsTresholdAfterSend = await this.targetQueue.QueueSizeExceedsMaxLimit();
+                var exceedsThresholdAfterSend = await this.targetQueue.QueueSizeExceedsMaxLimit();
                 // Fast mode is only enabled while the queue is still over its limit and no
                 // Retry-After backoff is pending, so it never overrides a 429 delay.
-                this.enableFastSendMode = exceedsTresholdAfterSend && this.retryAfterSeconds == 0;
+                this.enableFastSendMode = exceedsThresholdAfterSend && this.retryAfterSeconds == 0;
 
                 //Shrink DB file size at roughly 10000 purged records, or ~2 hours between vacuums
                 await this.ShrinkDatabaseFileSize(cleanedCount);
@@ -345,7 +345,7 @@ namespace EvteTo.Deem.Common.Targets
             do
             {
                 // check if it is time out
-                if (this.IsSendTimetout(startTime))
+                if (this.IsSendTimeout(startTime))
                 {
                     break;
                 }
@@ -371,7 +371,7 @@ namespace EvteTo.Deem.Common.Targets
             this.logger.LogDebug("Exit a batch sending task.");
         }
 
-        private bool IsSendTimetout(DateTime startTime)
+        private bool IsSendTimeout(DateTime startTime)
         {
             // Checked only at the top of the loop, so a run can overshoot by one request plus its
             // interval.

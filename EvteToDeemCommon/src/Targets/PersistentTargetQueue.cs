@@ -114,7 +114,7 @@ namespace EvteTo.Deem.Common.Targets
                 // This counts every row read, including rows dropped below as expired.
                 Interlocked.Exchange(ref this.lastDequeueSize, rows.Count);
 
-                var unexpiredRows = new List<string>();
+                var expiredKeys = new List<string>();
                 foreach (Dictionary<string, string> row in rows)
                 {
                     Dictionary<string, string> eventData = JsonConvert.DeserializeObject<Dictionary<string, string>>(row["value"]);
@@ -127,7 +127,7 @@ namespace EvteTo.Deem.Common.Targets
                     }
                     else
                     {
-                        unexpiredRows.Add(row["key"]);
+                        expiredKeys.Add(row["key"]);
                         //Do not dequeue the expired records
                         var expiredEventDesc = new StringBuilder("Drop the expired event:" + Environment.NewLine);
                         expiredEventDesc.Append(JToken.Parse(row["value"]).ToString(Formatting.Indented));
@@ -135,9 +135,8 @@ namespace EvteTo.Deem.Common.Targets
                     }
                 }
 
-                // The list passed here holds the keys of rows that failed the expiration check.
-                // They are deleted now, whether or not the batch is later committed.
-                await this.dataStore.DeleteAsync(this.tableDefinition, unexpiredRows, CancellationToken.None);
+                // Expired rows are deleted now, whether or not the batch is later committed.
+                await this.dataStore.DeleteAsync(this.tableDefinition, expiredKeys, CancellationToken.None);
 
                 byte[] protobuffer = this.targetFormatter.Format(data);
 

@@ -18,7 +18,7 @@ namespace EvteTo.Deem.Common.UemClient
 		/// directly.
 		/// </summary>
 		private const string CanonicalizedHeadersFormat = "aw-device-uid:{0}\n";
-		public const string MVersion = "1";
+		public const string SignatureVersion = "1";
 
 		/// <summary>
 		/// Sign the Http HttpRequestMessage
@@ -37,7 +37,7 @@ namespace EvteTo.Deem.Common.UemClient
 				contentHeaders.Add("Content-Encoding", settings.ContentEncoding);
 			}
 
-			request.Headers.Add("aw-auth-signature-version", MVersion);
+			request.Headers.Add("aw-auth-signature-version", SignatureVersion);
 			request.Headers.Add("aw-auth-signature-method", "HMAC-SHA256");
 			request.Headers.Add("aw-auth-realm", "device");
 			request.Headers.Add("aw-device-uid", settings.DeviceUdid);

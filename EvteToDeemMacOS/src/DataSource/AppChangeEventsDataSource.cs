@@ -31,7 +31,7 @@ namespace EvteTo.Deem.MacOS.DataSource
             {
                 if (_deemConfigProvider.DeemEnabled)
                 {
-                    ProcessEventAsync(appChangeEvent);
+                    ProcessEvent(appChangeEvent);
                 }
             };
         }
@@ -57,7 +57,7 @@ namespace EvteTo.Deem.MacOS.DataSource
             return Task.CompletedTask;
         }
 
-        private void ProcessEventAsync(AppChangeEvent appChangeEvent)
+        private void ProcessEvent(AppChangeEvent appChangeEvent)
         {
             if (!ShouldProcessEvent(appChangeEvent))
             {

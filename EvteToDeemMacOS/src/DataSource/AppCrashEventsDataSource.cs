@@ -31,7 +31,7 @@ namespace EvteTo.Deem.MacOS.DataSource
             {
                 if (_deemConfigProvider.DeemEnabled)
                 {
-                    ProcessEventAsync(appCrashEvent);
+                    ProcessEvent(appCrashEvent);
                 }
             };
         }
@@ -57,7 +57,7 @@ namespace EvteTo.Deem.MacOS.DataSource
             return Task.CompletedTask;
         }
 
-        private void ProcessEventAsync(AppCrashEvent appCrashEvent)
+        private void ProcessEvent(AppCrashEvent appCrashEvent)
         {
             if (!ShouldProcessEvent(appCrashEvent))
             {

@@ -49,7 +49,7 @@ public class AppHangEventsDataSource : IDataSource, IDeemModule
             // is off and events arriving then are dropped here.
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(appHangEvent);
+                ProcessEvent(appHangEvent);
             }
         };
     }
@@ -82,7 +82,7 @@ public class AppHangEventsDataSource : IDataSource, IDeemModule
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(AppHangEvent appHangEvent)
+    private void ProcessEvent(AppHangEvent appHangEvent)
     {
         if (!ShouldProcessEvent(appHangEvent))
         {

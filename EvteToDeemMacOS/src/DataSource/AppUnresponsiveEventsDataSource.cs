@@ -60,7 +60,7 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
             // the handler being removed.
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(appUnresponsiveEvent);
+                ProcessEvent(appUnresponsiveEvent);
             }
         };
         // Subscribed from StartAsync to StopAsync; status changes then register or unregister the
@@ -121,7 +121,7 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
         _eventRegistrationLock.Release();
     }
 
-    private void ProcessEventAsync(AppUnresponsiveEvent appUnresponsiveEvent)
+    private void ProcessEvent(AppUnresponsiveEvent appUnresponsiveEvent)
     {
         if (!ShouldProcessEvent(appUnresponsiveEvent))
         {

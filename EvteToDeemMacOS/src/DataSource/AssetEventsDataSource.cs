@@ -53,7 +53,7 @@ public class AssetEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(assetEvent);
+                ProcessEvent(assetEvent);
             }
         };
     }
@@ -101,7 +101,7 @@ public class AssetEventsDataSource : IDataSource, IDeemModule
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(AssetEvent assetEvent)
+    private void ProcessEvent(AssetEvent assetEvent)
     {
         if (!ShouldProcessEvent(assetEvent))
         {

@@ -45,7 +45,7 @@ public class DevicePerfEventsDataSource : BaseDataSource
         {
             if (DeemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(devicePerfEvent);
+                ProcessEvent(devicePerfEvent);
             }
         };
     }
@@ -78,7 +78,7 @@ public class DevicePerfEventsDataSource : BaseDataSource
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(DevicePerfEvent devicePerfEvent)
+    private void ProcessEvent(DevicePerfEvent devicePerfEvent)
     {
         if (!ShouldProcessEvent(devicePerfEvent))
         {

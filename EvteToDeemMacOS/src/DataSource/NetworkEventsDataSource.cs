@@ -51,7 +51,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(adapterEvent);
+                ProcessEvent(adapterEvent);
             }
         };
 
@@ -59,7 +59,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(networkEvent);
+                ProcessEvent(networkEvent);
             }
         };
         // Status changes drive registration from StartAsync to StopAsync.
@@ -122,7 +122,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
     /// <summary>
     /// Network and adapter events are not filtered by type; both go to the same log name.
     /// </summary>
-    private void ProcessEventAsync(NetworkEvent networkEvent)
+    private void ProcessEvent(NetworkEvent networkEvent)
     {
         _logger.LogInformation("New Network event: {networkEvent}", networkEvent);
 
@@ -142,7 +142,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
         }
     }
 
-    private void ProcessEventAsync(NetworkAdapterEvent adapterEvent)
+    private void ProcessEvent(NetworkAdapterEvent adapterEvent)
     {
         _logger.LogInformation("New Adapter event: {adapterEvent}", adapterEvent);
 

@@ -44,7 +44,7 @@ public class ProcessEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(processEvent);
+                ProcessEvent(processEvent);
             }
         };
     }
@@ -75,7 +75,7 @@ public class ProcessEventsDataSource : IDataSource, IDeemModule
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(ProcessEvent processEvent)
+    private void ProcessEvent(ProcessEvent processEvent)
     {
         if (!ShouldProcessEvent(processEvent))
         {

@@ -45,7 +45,7 @@ public class ResourceConsumerEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(resourceConsumerEvent);
+                ProcessEvent(resourceConsumerEvent);
             }
         };
     }
@@ -79,7 +79,7 @@ public class ResourceConsumerEventsDataSource : IDataSource, IDeemModule
     /// <summary>
     /// The sample itself is no event: its device event and each of its app events are routed.
     /// </summary>
-    private void ProcessEventAsync(ResourceConsumerEvent resourceConsumerEvent)
+    private void ProcessEvent(ResourceConsumerEvent resourceConsumerEvent)
     {
         _logger.LogInformation("New Resource Consumer event: {resourceConsumerEvent}", resourceConsumerEvent);
 

@@ -45,7 +45,7 @@ public class ServiceEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(serviceEvent);
+                ProcessEvent(serviceEvent);
             }
         };
     }
@@ -76,7 +76,7 @@ public class ServiceEventsDataSource : IDataSource, IDeemModule
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(ServiceEvent serviceEvent)
+    private void ProcessEvent(ServiceEvent serviceEvent)
     {
         if (!ShouldProcessEvent(serviceEvent))
         {

@@ -45,7 +45,7 @@ public class SystemCrashEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(systemCrashEvent);
+                ProcessEvent(systemCrashEvent);
             }
         };
     }
@@ -76,7 +76,7 @@ public class SystemCrashEventsDataSource : IDataSource, IDeemModule
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(SystemCrashEvent systemCrashEvent)
+    private void ProcessEvent(SystemCrashEvent systemCrashEvent)
     {
         if (!ShouldProcessEvent(systemCrashEvent))
         {

@@ -45,7 +45,7 @@ public class SystemUpdateEventsDataSource : IDataSource, IDeemModule
         {
             if (_deemConfigProvider.DeemEnabled)
             {
-                ProcessEventAsync(systemUpdateEvent);
+                ProcessEvent(systemUpdateEvent);
             }
         };
     }
@@ -76,7 +76,7 @@ public class SystemUpdateEventsDataSource : IDataSource, IDeemModule
         return Task.CompletedTask;
     }
 
-    private void ProcessEventAsync(SystemUpdateEvent systemUpdateEvent)
+    private void ProcessEvent(SystemUpdateEvent systemUpdateEvent)
     {
         if (!ShouldProcessEvent(systemUpdateEvent))
         {

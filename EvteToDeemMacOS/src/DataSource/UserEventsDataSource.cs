@@ -45,7 +45,7 @@ public class UserEventsDataSource : BaseDataSource
     public UserEventsDataSource(IDataStore dataStore, IDeemConfigProvider deemConfigProvider,
         INativeMainLoopApi nativeMainLoopApi,
         INativeEventHooks nativeEventHooks,
-        IDeviceEventsTimeLog dataSourceInterface,
+        IDeviceEventsTimeLog deviceEventsTimeLog,
         IEventRouter eventRouter,
         IOptions<NativeCacheOptions> cacheOptions,
         IVersionUtils versionUtils,
@@ -54,7 +54,7 @@ public class UserEventsDataSource : BaseDataSource
     {
         _nativeMainLoopApi = nativeMainLoopApi;
         _nativeEventHooks = nativeEventHooks;
-        _deviceEventsTimeLog = dataSourceInterface;
+        _deviceEventsTimeLog = deviceEventsTimeLog;
         _eventRouter = eventRouter;
         _cacheOptions = cacheOptions.Value;
         // On a parse failure _macVersion stays null, which StartAsync treats like a pre-14 system
@@ -69,14 +69,14 @@ public class UserEventsDataSource : BaseDataSource
         {
             if (DeemConfigProvider.DeemEnabled)
             {
-                await UserEventReceviedAsync(userEvent);
+                await UserEventReceivedAsync(userEvent);
             }
         };
         _processEventHandler = async (sender, processEvent) =>
         {
             if (DeemConfigProvider.DeemEnabled)
             {
-                await ProcessEventReceviedAsync(processEvent);
+                await ProcessEventReceivedAsync(processEvent);
             }
         };
 
@@ -131,7 +131,7 @@ public class UserEventsDataSource : BaseDataSource
         return Task.CompletedTask;
     }
 
-    private Task UserEventReceviedAsync(UserEvent e)
+    private Task UserEventReceivedAsync(UserEvent e)
     {
         if (!ShouldProcessEvent(e))
         {
@@ -224,7 +224,7 @@ public class UserEventsDataSource : BaseDataSource
         return shouldProcessEvent;
     }
 
-    private async Task ProcessEventReceviedAsync(ProcessEvent e)
+    private async Task ProcessEventReceivedAsync(ProcessEvent e)
     {
         // Screen saver start is recognised by path; its pid is kept so only the end of that same
         // process turns it off.
@@ -240,7 +240,7 @@ public class UserEventsDataSource : BaseDataSource
             userEvent.Uid = e.Uid;
             userEvent.Username = e.UserName;
 
-            await UserEventReceviedAsync(userEvent);
+            await UserEventReceivedAsync(userEvent);
         }
         else if (screenSaverIsOn && e.EventType == ProcessEventsDefs.PE_PROCESS_ENDED && e.Pid == screenSaverPid)
         {
@@ -255,7 +255,7 @@ public class UserEventsDataSource : BaseDataSource
             userEvent.Sid = e.Sid;
             userEvent.Username = e.UserName;
 
-            await UserEventReceviedAsync(userEvent);
+            await UserEventReceivedAsync(userEvent);
         }
         else if (e.Path.Equals("/System/Library/CoreServices/loginwindow.app/Contents/MacOS/loginwindow") && e.EventType == ProcessEventsDefs.PE_PROCESS_ACTIVATED)
         {
@@ -300,7 +300,7 @@ public class UserEventsDataSource : BaseDataSource
 
         WriteTimestamp(boot, false);
 
-        await UserEventReceviedAsync(userEvent);
+        await UserEventReceivedAsync(userEvent);
     }
 
     /// <summary>
@@ -329,7 +329,7 @@ public class UserEventsDataSource : BaseDataSource
 
         WriteTimestamp(shutdown, true);
 
-        await UserEventReceviedAsync(userEvent);
+        await UserEventReceivedAsync(userEvent);
     }
 
     /// <summary>

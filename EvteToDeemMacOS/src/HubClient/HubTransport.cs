@@ -246,9 +246,9 @@ namespace EvteTo.Deem.MacOS.HubClient
 
         private async Task<(bool Success, string Buffer)> SocketReadStringAsync(long size, CancellationToken cancellationToken)
         {
-            var numberBytesRead = await this.SocketReadAsync(size, cancellationToken);
-            var buffer = Encoding.UTF8.GetString(numberBytesRead.Buffer);
-            return (numberBytesRead.Success, buffer);
+            var bytesRead = await this.SocketReadAsync(size, cancellationToken);
+            var buffer = Encoding.UTF8.GetString(bytesRead.Buffer);
+            return (bytesRead.Success, buffer);
         }
     }
 }

@@ -41,7 +41,7 @@ public struct SystemCrashEventData
     /// <summary>
     /// Raw native crash time, passed through unconverted.
     /// </summary>
-    public UInt64 GetGrashTimestamp()
+    public UInt64 GetCrashTimestamp()
     {
         return _crashTime;
     }

@@ -423,7 +423,7 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 
 			// Same placeholder-and-trim scheme as the GPU text, applied to the battery entries.
 			var strBatteryPerfInfos = BatteryPerfInfos.Count > 0 ? string.Empty : "\"NA\"";
-			strBatteryPerfInfos = BatteryPerfInfos.Aggregate(strBatteryPerfInfos, (current, batterPerfInfo) => current + batterPerfInfo + ", ");
+			strBatteryPerfInfos = BatteryPerfInfos.Aggregate(strBatteryPerfInfos, (current, batteryPerfInfo) => current + batteryPerfInfo + ", ");
 			strBatteryPerfInfos = strBatteryPerfInfos.TrimEnd(seps);
 
 			var str = "{\"EventType\" : \"" + EventType + "\", \"EventName\" : \"" + EventName + "\", " +

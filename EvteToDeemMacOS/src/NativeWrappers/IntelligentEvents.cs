@@ -28,7 +28,7 @@ public class SystemCrashEvent : IIntelligenceEvent
             Process       = native.GetProcess(),
             StackTrace    = native.GetStackTrace(),
             Version       = native.GetVersion(),
-            TriggerTime   = native.GetGrashTimestamp()
+            TriggerTime   = native.GetCrashTimestamp()
         };
     }
 

@@ -82,9 +82,9 @@ public interface INativeMainLoopApi : IDisposable
 public interface INativeUserEventSource : IDisposable
 {
     /// <summary>
-    /// The event name is spelled as it stands; renaming it breaks every subscriber.
+    /// Raised for each native user event.
     /// </summary>
-    public event EventHandler<UserEvent> UserEventRecevied;
+    public event EventHandler<UserEvent> UserEventReceived;
 }
 
 public interface INativeProcessEventSource : IDisposable
@@ -93,7 +93,7 @@ public interface INativeProcessEventSource : IDisposable
     /// As with the user event source, implementers are disposable, so subscribers should detach
     /// before disposal.
     /// </summary>
-    public event EventHandler<ProcessEvent> ProcessEventRecevied;
+    public event EventHandler<ProcessEvent> ProcessEventReceived;
 }
 
 /// <summary>

@@ -32,11 +32,10 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
         private const string Percentage = "_percentage";
 
         /// <summary>
-        /// Both values are used as divisors despite their names. The second splits nanoseconds into
-        /// whole seconds.
+        /// On Windows, _millis and _time values arrive in nanoseconds.
         /// </summary>
-        private const int WindowsDurationMillisMultiplicationFactor = 1_000_000;
-        private const int WindowsTriggerTimeMultiplicationFactor = 1_000_000_000;
+        private const int NanosecondsPerMillisecond = 1_000_000;
+        private const int NanosecondsPerSecond = 1_000_000_000;
 
         private readonly ILogger<IntelligenceFormatter> logger;
         private readonly IEventDecorator eventDecorator;
@@ -351,7 +350,7 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
             }
 
             var convertedValue = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                ? millis / WindowsDurationMillisMultiplicationFactor
+                ? millis / NanosecondsPerMillisecond
                 : millis;
 
             dataField.FieldLong = convertedValue;
@@ -371,7 +370,7 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
             if (long.TryParse(value, out var timer))
             {
                 var convertedTimer = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                    ? timer / WindowsTriggerTimeMultiplicationFactor
+                    ? timer / NanosecondsPerSecond
                     : timer / 1000L;
                 // The UtcNow timestamp only supplies the message object; both of its parts are
                 // overwritten just below.
@@ -379,7 +378,7 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
                 var timestamp = dataField.FieldDateTime;
                 timestamp.Seconds = convertedTimer;
                 timestamp.Nanos = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                    ? (int) (timer % WindowsTriggerTimeMultiplicationFactor)
+                    ? (int) (timer % NanosecondsPerSecond)
                     : (int) ((timer % 1000L) * 1000000);
 
                 logger.LogDebug("{Name} = (Timestamp) seconds (INT64) = {Seconds} nanos (INT32) = {Nanos}",
