@@ -70,12 +70,10 @@ namespace EvteTo.Deem.MacOS
         {
             get
             {
-                bool retVal = false;
                 lock (lockObject)
                 {
-                    retVal = _deemEnabled;
+                    return _deemEnabled;
                 }
-                return retVal;
             }
 
             set

@@ -142,10 +142,8 @@ namespace EvteTo.Deem.Common.Store
             await dbLock.WaitAsync(cancellationToken);
             try
             {
-                using var command = new SqliteCommand(selectStatement);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
-                command.Connection = connection;
                 await using var selectCmd = connection.CreateCommand();
                 selectCmd.CommandText = selectStatement;
                 await using var reader = await selectCmd.ExecuteReaderAsync(cancellationToken);
@@ -181,13 +179,11 @@ namespace EvteTo.Deem.Common.Store
             await dbLock.WaitAsync(cancellationToken);
             try
             {
-                using var command = new SqliteCommand(commandText);
                 var connection = GetConnection(tableDefinition.DataStoreName);
                 await connection.OpenAsync(cancellationToken);
-                command.Connection = connection;
-                await using var selectCmd = connection.CreateCommand();
-                selectCmd.CommandText = commandText;
-                return await selectCmd.ExecuteNonQueryAsync(cancellationToken);
+                await using var command = connection.CreateCommand();
+                command.CommandText = commandText;
+                return await command.ExecuteNonQueryAsync(cancellationToken);
             }
             finally
             {

@@ -367,13 +367,11 @@ namespace EvteTo.Deem.Common.Targets
                 return;
             }
 
-            string str = JsonConvert.SerializeObject(data);
-
             var insertData = new Dictionary<string, object>();
             // The key uses UTC seconds, which CleanExpiredRecords relies on when building its
             // cutoff key.
             insertData["key"] = this.GetResultIndex(DateTime.UtcNow);
-            insertData["value"] = str;
+            insertData["value"] = JsonConvert.SerializeObject(data);
             await this.dataStore.InsertAsync(this.tableDefinition, insertData, CancellationToken.None);
         }
 

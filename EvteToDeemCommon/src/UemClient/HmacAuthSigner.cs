@@ -83,8 +83,7 @@ namespace EvteTo.Deem.Common.UemClient
 		public string GetCanonicalizedResource(string targetUrl)
 		{
 			var uri = new Uri(targetUrl);
-			var canonicalizedResource = uri.Host.ToLowerInvariant() + uri.AbsolutePath.ToLowerInvariant();
-			return canonicalizedResource;
+			return uri.Host.ToLowerInvariant() + uri.AbsolutePath.ToLowerInvariant();
 		}
 
 		public string GetMessageDigest(byte[] input)

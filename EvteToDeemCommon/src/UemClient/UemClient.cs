@@ -63,14 +63,10 @@ namespace EvteTo.Deem.Common.UemClient
 		{
 			get
 			{
-				HubSettings result = null;
-
 				lock (this.lockObject)
 				{
-					result = this.currentHubSettings;
+					return this.currentHubSettings;
 				}
-
-				return result;
 			}
 			set
 			{
@@ -133,8 +129,7 @@ namespace EvteTo.Deem.Common.UemClient
 						{
 							this.logger.LogInformation("Successfully received JWT token from device service: {UemTargetUrl}", uemTargetUrl);
 							var response = await httpResponse.Content.ReadAsStringAsync();
-							var intelligenceAuthToken = JsonConvert.DeserializeObject<IntelligenceAuthToken>(response);
-							return intelligenceAuthToken;
+							return JsonConvert.DeserializeObject<IntelligenceAuthToken>(response);
 						}
 						else
 						{

@@ -58,7 +58,7 @@ public class AppHangEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_app_hang_events";
+    public string Name => "vmw_macos_app_hang_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

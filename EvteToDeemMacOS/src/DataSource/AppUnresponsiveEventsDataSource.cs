@@ -72,7 +72,7 @@ public class AppUnresponsiveEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_app_unresponsive_events";
+    public string Name => "vmw_macos_app_unresponsive_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

@@ -62,7 +62,7 @@ public class AssetEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_asset_info_events";
+    public string Name => "vmw_macos_asset_info_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

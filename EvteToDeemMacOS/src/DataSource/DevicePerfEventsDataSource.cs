@@ -54,7 +54,7 @@ public class DevicePerfEventsDataSource : BaseDataSource
     public override string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public override string Name => $"vmw_macos_device_perf_events";
+    public override string Name => "vmw_macos_device_perf_events";
 
     /// <inheritdoc />
     public override Task ReloadAsync(CancellationToken cancellationToken)

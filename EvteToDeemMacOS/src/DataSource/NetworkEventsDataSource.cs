@@ -70,7 +70,7 @@ public class NetworkEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_network_events";
+    public string Name => "vmw_macos_network_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

@@ -53,7 +53,7 @@ public class ProcessEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_process_events";
+    public string Name => "vmw_macos_process_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

@@ -54,7 +54,7 @@ public class ResourceConsumerEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_resource_consumer_events";
+    public string Name => "vmw_macos_resource_consumer_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

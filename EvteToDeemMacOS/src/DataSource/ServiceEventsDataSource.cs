@@ -54,7 +54,7 @@ public class ServiceEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_service_events";
+    public string Name => "vmw_macos_service_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

@@ -54,7 +54,7 @@ public class SystemCrashEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_system_crash_events";
+    public string Name => "vmw_macos_system_crash_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

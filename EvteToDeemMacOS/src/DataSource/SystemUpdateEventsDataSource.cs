@@ -54,7 +54,7 @@ public class SystemUpdateEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_system_update_events";
+    public string Name => "vmw_macos_system_update_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

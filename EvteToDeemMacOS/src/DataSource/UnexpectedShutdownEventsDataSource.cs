@@ -73,7 +73,7 @@ public class UnexpectedShutdownEventsDataSource : IDataSource, IDeemModule
     public string SourceName => "inProcSymbol";
 
     /// <inheritdoc />
-    public string Name => $"vmw_macos_unexpected_shutdown_events";
+    public string Name => "vmw_macos_unexpected_shutdown_events";
 
     /// <inheritdoc />
     public Task ReloadAsync(CancellationToken cancellationToken)

@@ -76,7 +76,7 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 
         public Dictionary<string, string?> DataDictionary()
         {
-            var retVal = new Dictionary<string, string?>
+            return new Dictionary<string, string?>
             {
                 {"event_name", EventName},
                 {"event_type", EventType},
@@ -88,7 +88,6 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
                 {"version",  Version},
                 {"app_path",  AppPath }
             };
-            return retVal;
         }
    }
 }

@@ -369,10 +369,9 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 			evt.CPUTotalTime = native.CpuUtilization.TotalTime;
 			evt.GPUPerfInfos = new List<GpuPerfInfo>();
 
-			// The count is unsigned, so it is widened to long before comparing with the int index.
 			// The native list must hold at least GpuCount entries, or the indexer below goes out
 			// of range.
-			for (var i = 0; i < (long)native.GpuCount; i++)
+			for (var i = 0; i < native.GpuCount; i++)
 			{
 				var info = new GpuPerfInfo
 				{
@@ -395,7 +394,7 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 			evt.BatteryPerfInfos = new List<BatteryPerfInfo>();
 			// Same rule as the GPU loop: BatteryUtilization must hold at least BatteryCount
 			// entries.
-			for (var i = 0; i < (long)native.BatteryCount; i++)
+			for (var i = 0; i < native.BatteryCount; i++)
 			{
 				var info = new BatteryPerfInfo
 				{
@@ -426,7 +425,7 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 			strBatteryPerfInfos = BatteryPerfInfos.Aggregate(strBatteryPerfInfos, (current, batteryPerfInfo) => current + batteryPerfInfo + ", ");
 			strBatteryPerfInfos = strBatteryPerfInfos.TrimEnd(seps);
 
-			var str = "{\"EventType\" : \"" + EventType + "\", \"EventName\" : \"" + EventName + "\", " +
+			return "{\"EventType\" : \"" + EventType + "\", \"EventName\" : \"" + EventName + "\", " +
 			       $"\"CPUUserPercent\" : \"{CPUUserPercent}\", " +
 			       $"\"CPUSystemPercent\" : \"{CPUSystemPercent}\", " +
 			       $"\"CPUIdlePercent\" : \"{CPUIdlePercent}\", " +
@@ -443,7 +442,6 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 			       $"\"ThermalZoneInformationZoneTemperature\" : \"{ThermalZoneInformationZoneTemperature}\", " +
 			       $"\"BatteryPerfInfos\" : \"" + strBatteryPerfInfos + "\", " +
 			       "}";
-			return str;
 		}
 
 		public Dictionary<string, string> DataDictionary()
@@ -491,9 +489,9 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 				remainingCapacity += batteryPerfInfo.RemainingCapacity;
 			}
 
-			dict[$"{AttributeNames.BatteryStatusChargeRate}"] = Convert.ToString(chargeRate);
-			dict[$"{AttributeNames.BatteryStatusDischargeRate}"] = Convert.ToString(dischargeRate);
-			dict[$"{AttributeNames.BatteryStatusRemainingCapacity}"] = Convert.ToString(remainingCapacity);
+			dict[AttributeNames.BatteryStatusChargeRate] = Convert.ToString(chargeRate);
+			dict[AttributeNames.BatteryStatusDischargeRate] = Convert.ToString(dischargeRate);
+			dict[AttributeNames.BatteryStatusRemainingCapacity] = Convert.ToString(remainingCapacity);
 
 			return dict;
 		}
@@ -511,10 +509,9 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 
 			public override string ToString()
 			{
-				var str = "{\"Name\" : \"" + Name + "\", " +
+				return "{\"Name\" : \"" + Name + "\", " +
 				       $"\"Usage\" : \"{Usage}\" " +
 				       "}";
-				return str;
 			}
 
 			public Dictionary<string, string> DataDictionary()
@@ -538,12 +535,11 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 
 			public override string ToString()
 			{
-				var str = "{" +
+				return "{" +
 				       $"\"ChargeRate\" : \"{ChargeRate}\", " +
 				       $"\"DischargeRate\" : \"{DischargeRate}\" " +
 				       $"\"RemainingCapacity\" : \"{RemainingCapacity}\" " +
 				       "}";
-				return str;
 			}
 
 			public Dictionary<string, string> DataDictionary()
@@ -593,7 +589,7 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 		{
 			// Null strings from native code are replaced with empty strings, so DataDictionary
 			// never sends null for path, user, publisher or version. Args is taken as returned.
-			var evt = new ProcessEvent
+			return new ProcessEvent
 			{
 				Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
 				EventType = (ProcessEventsDefs)native.EventType,
@@ -610,8 +606,6 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 				Publisher = native.GetPublisher() ?? string.Empty,
 				Version = native.GetVersion() ?? string.Empty
 			};
-
-			return evt;
 		}
 
 		/// <summary>
@@ -658,7 +652,7 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 		/// </summary>
 		public Dictionary<string, string> DataDictionary()
 		{
-			var dict = new Dictionary<string, string>
+			return new Dictionary<string, string>
 			{
 				{ "event_name", GetEventName() },
 				{ "event_type", EventTypeString},
@@ -671,8 +665,6 @@ namespace EvteTo.Deem.MacOS.NativeWrappers
 				{ "user", UserName},
 				{ "process_id", Convert.ToString(Pid) }
 			};
-
-			return dict;
 		}
 
 		/// <summary>

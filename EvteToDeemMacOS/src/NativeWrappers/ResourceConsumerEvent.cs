@@ -29,9 +29,8 @@ public class ResourceConsumerEvent
     };
 
     var appConsumers = new List<AppResourceConsumerEvent>();
-    // The count is cast to long for the comparison with idx; a count of zero gives an empty list,
-    // never a null one.
-    for (var idx = 0; idx < (long)native.AppResourceConsumerCount; idx++)
+    // A count of zero gives an empty list, never a null one.
+    for (var idx = 0; idx < native.AppResourceConsumerCount; idx++)
     {
       var appConsumerEvent = new AppResourceConsumerEvent()
       {
@@ -50,13 +49,11 @@ public class ResourceConsumerEvent
       appConsumers.Add(appConsumerEvent);
     }
 
-    var resourceEvent = new ResourceConsumerEvent
+    return new ResourceConsumerEvent
     {
       DeviceConsumerEvent = deviceConsumerEvent,
       AppConsumerEvents = appConsumers,
     };
-
-    return resourceEvent;
   }
 
   public override string ToString()

@@ -30,8 +30,7 @@ public struct UserEventData
 
   public string? GetUsername()
   {
-    var data = Marshal.PtrToStringAnsi(Username);
-    return data;
+    return Marshal.PtrToStringAnsi(Username);
   }
 }
 
@@ -76,8 +75,7 @@ public struct ProcessEventData
 
   public string? GetPath()
   {
-    var data = Marshal.PtrToStringAnsi(Path);
-    return data;
+    return Marshal.PtrToStringAnsi(Path);
   }
 
   /// <summary>
@@ -106,19 +104,16 @@ public struct ProcessEventData
 
   public string? GetUserName()
   {
-    var data = Marshal.PtrToStringAnsi(UserName);
-    return data;
+    return Marshal.PtrToStringAnsi(UserName);
   }
 
   public string? GetPublisher()
   {
-    var data = Marshal.PtrToStringAnsi(Publisher);
-    return data;
+    return Marshal.PtrToStringAnsi(Publisher);
   }
 
   public string? GetVersion()
   {
-    var data = Marshal.PtrToStringAnsi(Version);
-    return data;
+    return Marshal.PtrToStringAnsi(Version);
   }
 }

@@ -203,7 +203,7 @@ namespace EvteTo.Deem.MacOS.Utils
                     .WithArguments("-convert json /System/Library/CoreServices/SystemVersion.plist -o -")
                     .ExecuteBufferedAsync().Task.Result;
 
-                Dictionary<string, string>? decoratorStrings = JsonConvert.DeserializeObject<Dictionary<string, string>>(commandResult.StandardOutput.ToString());
+                Dictionary<string, string>? decoratorStrings = JsonConvert.DeserializeObject<Dictionary<string, string>>(commandResult.StandardOutput);
                 osInfo = new OSInfo(decoratorStrings["ProductName"], decoratorStrings["ProductVersion"]);
 
                 return true;

@@ -56,8 +56,7 @@ namespace EvteTo.Deem.MacOS.Utils
                         IntPtr.Zero,
                         IntPtr.Zero) == 0)
                 {
-                    var tval = Marshal.PtrToStructure(dataBuffer, typeof(Timeval));
-                    Timeval time = (Timeval)tval;
+                    Timeval time = Marshal.PtrToStructure<Timeval>(dataBuffer);
                     // Converts seconds and microseconds to milliseconds; for example 1700000000 s
                     // and 500000 us give 1700000000500.
                     value = (long)((time.Second * 1000.0) + (time.USecond / 1000.0));

@@ -167,11 +167,10 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
             if (field.Value == "asset_info" ||
                 field.Value == "device_network_adapter")
             {
-                var entity = new EntityExtension
+                dataPoint.EntityExt = new EntityExtension
                 {
                     Operation = OperationType.Put
                 };
-                dataPoint.EntityExt = entity;
             }
         }
 
@@ -187,11 +186,10 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
                 operation = OperationType.Delete;
             }
 
-            var entity = new EntityExtension
+            dataPoint.EntityExt = new EntityExtension
             {
                 Operation = operation
             };
-            dataPoint.EntityExt = entity;
         }
 
         private ValueField FieldWithNameValue(string name, string value)
