@@ -377,7 +377,7 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
                 timestamp.Seconds = convertedTimer;
                 timestamp.Nanos = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                     ? (int) (timer % NanosecondsPerSecond)
-                    : (int) ((timer % 1000L) * 1000000);
+                    : (int) ((timer % 1000L) * NanosecondsPerMillisecond);
 
                 logger.LogDebug("{Name} = (Timestamp) seconds (INT64) = {Seconds} nanos (INT32) = {Nanos}",
                     name,
@@ -417,7 +417,7 @@ namespace EvteTo.Deem.Common.Targets.Intelligence
                 dataField.FieldDateTime = time.ToTimestamp();
                 var timestamp = dataField.FieldDateTime;
                 timestamp.Seconds = timer / 1000L;
-                timestamp.Nanos = (int) ((timer % 1000L) * 1000000);
+                timestamp.Nanos = (int) ((timer % 1000L) * NanosecondsPerMillisecond);
 
                 logger.LogDebug("{Name} = (Timestamp) seconds (INT64) = {Seconds}  nanos (INT32) = {Nanos}",
                     name, timestamp.Seconds, timestamp.Nanos);
